@@ -1,0 +1,107 @@
+using System;
+using System.Net.Sockets;
+using System.Text;
+using System.Runtime.InteropServices;
+namespace JALRERA.PCPOS
+{
+    /// <summary>
+    /// Port is fixed at 16028; para carries only host and timeout.
+    /// </summary>
+    [ComVisible(false)]
+    internal class SocketChannel : IChannel
+    {
+        private Socket socket;
+        private String host;
+        private Int32 port = 16028;
+        private Boolean isOpen = false;
+        private byte[] buffer;
+        private Int32 timeOut;
+    
+        public SocketChannel() 
+        {
+        }
+
+        public void Init(String[] para)
+        {
+            this.host = para[0];
+            // Seconds to milliseconds; 0 or less leaves the receive timeout unset, so a read can
+            // block indefinitely.
+            this.timeOut = int.Parse(para[1]) * 1000;
+        }
+
+        public Boolean Open()
+        {
+            // A new socket per Open, since Close disposes the previous one.
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+            if (timeOut > 0)
+                socket.ReceiveTimeout = timeOut;
+            socket.Connect(host, port);
+            IsOpen = true;
+
+            return IsOpen;
+        }
+
+        public Boolean Close()
+        {
+            socket.Close();
+            IsOpen = false;
+            return IsOpen;
+        }
+
+        public int SendCommand(string command)
+        {
+            try
+            {
+                byte[] buf = Encoding.UTF8.GetBytes(command);
+                // Raw UTF-8 with no framing, unlike the serial channel.
+                socket.Send(buf, 0, buf.Length, SocketFlags.None);
+            }
+            catch (Exception ex)
+            {
+                return -1;
+            }
+            return 0;
+
+        }
+
+        public string GetResponse()
+        {
+            try
+            {
+                int recvsize = 0;
+                byte[] buffer = new byte[20480];
+                // One Receive call: a reply split across packets is cut short, and at most 20480
+                // bytes are read.
+                recvsize = socket.Receive(buffer, SocketFlags.None);
+                string response = Encoding.ASCII.GetString(buffer, 0, recvsize);
+                return response;
+            }
+            catch (Exception ex)
+            {
+                return "";
+            }
+
+        }
+
+        public void DiscardOutBuffer()
+        {
+
+        }
+
+        public void DiscardInBuffer()
+        {
+
+        }
+        public Boolean IsOpen
+        {
+            get
+            {
+                return isOpen;
+            }
+            set
+            {
+                isOpen = value;
+            }
+        }
+    }
+}
