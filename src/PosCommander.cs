@@ -33,13 +33,14 @@ namespace JALRERA.PCPOS
         private IChannel _channel;
         private Int32 BaudRate = 38400;
         private static Object objectLock=new Object();
+        private static Object commandLock=new Object();
         public static PosCommander Instance
         {
             get
             {
 
-                // The lock guards only creation; commands sent from several threads still share
-                // one channel without locking.
+                // The lock guards only creation; commands and Inits take commandLock, so one
+                // exchange on the shared channel ends before another thread's begins.
                 lock (objectLock)
                 {
                     if (_instance == null)
@@ -66,53 +67,56 @@ namespace JALRERA.PCPOS
         /// </summary>
         private Response SendCommandAndGetResponse(String command)
         {
-            Response response = null;
-            String responseCommand;
-            if (Open())
+            lock (commandLock)
             {
-                // Only 0 means sent; the serial channel returns 1 after three unacknowledged tries
-                // and -1 on an exception.
-                if (channel.SendCommand(command) == 0)
+                Response response = null;
+                String responseCommand;
+                if (Open())
                 {
-                    responseCommand = channel.GetResponse();
-                    if (!String.IsNullOrEmpty(responseCommand))
+                    // Only 0 means sent; the serial channel returns 1 after three unacknowledged tries
+                    // and -1 on an exception.
+                    if (channel.SendCommand(command) == 0)
                     {
-                        response = ParseResponse(responseCommand);
-                        if (response == null)
+                        responseCommand = channel.GetResponse();
+                        if (!String.IsNullOrEmpty(responseCommand))
+                        {
+                            response = ParseResponse(responseCommand);
+                            if (response == null)
+                            {
+                                response = new Response();
+                                response.Success = false;
+                                response.ErrorCode = 204;
+                                // Parsing Error
+                            }
+                        }
+                        else
                         {
                             response = new Response();
                             response.Success = false;
-                            response.ErrorCode = 204;
-                            // Parsing Error
+                            response.ErrorCode = 203;
+                            // Timeout Error
                         }
                     }
                     else
                     {
                         response = new Response();
                         response.Success = false;
-                        response.ErrorCode = 203;
-                        // Timeout Error
+                        response.ErrorCode = 202;
+                        // Sending Error
                     }
+                    // Close runs on every path after a successful Open, so no connection outlives one
+                    // command.
+                    Close();
                 }
                 else
                 {
                     response = new Response();
                     response.Success = false;
-                    response.ErrorCode = 202;
-                    // Sending Error
+                    response.ErrorCode = 201;
+                    //Open Port Error
                 }
-                // Close runs on every path after a successful Open, so no connection outlives one
-                // command.
-                Close();
+                return response;
             }
-            else
-            {
-                response = new Response();
-                response.Success = false;
-                response.ErrorCode = 201;
-                //Open Port Error
-            }
-            return response;
 
         }
 
@@ -290,47 +294,56 @@ namespace JALRERA.PCPOS
         /// </summary>
         public Boolean Init(String portName, String baudRate, Int32 timeOut)
         {
-            channel = new SerialPortChannel();
-            channel.Init(new String[] {  portName, baudRate,timeOut.ToString() });
+            lock (commandLock)
+            {
+                channel = new SerialPortChannel();
+                channel.Init(new String[] {  portName, baudRate,timeOut.ToString() });
 
-            Boolean success = Open();
-            Close();
-            return success;
+                Boolean success = Open();
+                Close();
+                return success;
+            }
         }
 
         public Boolean Init(IPAddress host,Int32 timeOut)
         {
-            channel = new SocketChannel();
-            channel.Init(new String[] { host.ToString(),timeOut.ToString() });
+            lock (commandLock)
+            {
+                channel = new SocketChannel();
+                channel.Init(new String[] { host.ToString(),timeOut.ToString() });
 
-            Boolean success = Open();
-            Close();
-            return success;
+                Boolean success = Open();
+                Close();
+                return success;
+            }
         }
         public Boolean Init()
         {
-
-
-           System.Configuration.Configuration config =
-        ConfigurationManager.OpenExeConfiguration(GetType().Assembly.Location);
-            // A missing setting gives a null entry and a NullReferenceException that is not caught
-            // here.
-            String channelType = config.AppSettings.Settings["ChannelType"].Value;
-
-            // Any value other than exactly "SERIALPORT" selects the socket channel.
-            if (channelType == "SERIALPORT")
+            lock (commandLock)
             {
-                channel = new SerialPortChannel();
-                channel.Init(new String[] { config.AppSettings.Settings["SerialPort_Com"].Value, config.AppSettings.Settings["SerialPort_BaudRate"].Value, config.AppSettings.Settings["SerialPort_Timeout"].Value});
+
+
+               System.Configuration.Configuration config =
+            ConfigurationManager.OpenExeConfiguration(GetType().Assembly.Location);
+                // A missing setting gives a null entry and a NullReferenceException that is not caught
+                // here.
+                String channelType = config.AppSettings.Settings["ChannelType"].Value;
+
+                // Any value other than exactly "SERIALPORT" selects the socket channel.
+                if (channelType == "SERIALPORT")
+                {
+                    channel = new SerialPortChannel();
+                    channel.Init(new String[] { config.AppSettings.Settings["SerialPort_Com"].Value, config.AppSettings.Settings["SerialPort_BaudRate"].Value, config.AppSettings.Settings["SerialPort_Timeout"].Value});
+                }
+                else
+                {
+                    channel = new SocketChannel();
+                    channel.Init(new String[] { config.AppSettings.Settings["Socket_IP"].Value, config.AppSettings.Settings["Socket_Timeout"].Value });
+                }
+                Boolean success = Open();
+                Close();
+                return success;
             }
-            else
-            {
-                channel = new SocketChannel();
-                channel.Init(new String[] { config.AppSettings.Settings["Socket_IP"].Value, config.AppSettings.Settings["Socket_Timeout"].Value });
-            }
-            Boolean success = Open();
-            Close();
-            return success;
         }
 
         public Response Purchase(String additionalData, String amount, Boolean print, String carId, String carOwner, String subject )

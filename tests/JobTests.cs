@@ -97,6 +97,24 @@ namespace JALRERA.PCPOS.Tests
         }
 
         [Fact]
+        public void CommandsFromSeveralThreadsEachGetTheirOwnReply()
+        {
+            String[] replies = new String[8];
+            Thread[] threads = new Thread[replies.Length];
+            for (int i = 0; i < threads.Length; i++)
+            {
+                int n = i;
+                threads[i] = new Thread(() => replies[n] = pos.Purchase("thread " + n, "100", false, "", "", ""));
+                threads[i].Start();
+            }
+            for (int i = 0; i < threads.Length; i++)
+            {
+                threads[i].Join();
+                Assert.Equal("thread " + i, Read(replies[i]).AdditionalData);
+            }
+        }
+
+        [Fact]
         public void PurchaseReturnsTheTransaction()
         {
             Response response = Read(pos.Purchase("order 7", "12000", false, "12A345", "owner", "fuel"));
