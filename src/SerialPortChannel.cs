@@ -137,9 +137,8 @@ namespace JALRERA.PCPOS
                             for (int i = 0; i < length; i++)
                                 buf[i] = (byte)this.serialPort.ReadByte();
 
-                            // The payload is decoded as ASCII although commands go out as UTF-8,
-                            // so non-ASCII reply bytes become '?'.
-                            String response = Encoding.ASCII.GetString(buf);
+                            // The payload is decoded as UTF-8, as commands go out.
+                            String response = Encoding.UTF8.GetString(buf);
                             return response;
                         }
                     }

@@ -69,6 +69,7 @@ namespace JALRERA.PCPOS.Tests
         {
             Assert.True(pos.Init(terminal.SerialPort, 5));
             Assert.Equal("16028001", Read(pos.GetPosInfo()).PosInformation.TerminalId);
+            Assert.Equal("سفارش ۷", Read(pos.Purchase("سفارش ۷", "1000", false, "", "", "")).AdditionalData);
         }
 
         [Fact]
