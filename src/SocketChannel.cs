@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Runtime.InteropServices;
@@ -70,10 +71,15 @@ namespace JALRERA.PCPOS
             {
                 int recvsize = 0;
                 byte[] buffer = new byte[20480];
-                // One Receive call: a reply split across packets is cut short, and at most 20480
-                // bytes are read.
-                recvsize = socket.Receive(buffer, SocketFlags.None);
-                string response = Encoding.ASCII.GetString(buffer, 0, recvsize);
+                MemoryStream received = new MemoryStream();
+                string response = "";
+                // Reads until the reply ends its cpml element or the terminal closes the
+                // connection, then decodes it as UTF-8, as commands go out.
+                while (!response.TrimEnd().EndsWith("</cpml>") && (recvsize = socket.Receive(buffer, SocketFlags.None)) > 0)
+                {
+                    received.Write(buffer, 0, recvsize);
+                    response = Encoding.UTF8.GetString(received.ToArray());
+                }
                 return response;
             }
             catch (Exception ex)

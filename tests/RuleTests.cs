@@ -8,7 +8,8 @@ namespace JALRERA.PCPOS.Tests
 {
     /// <summary>
     /// The rules PosCommander applies to a terminal's replies, against a peer on 127.0.0.2 port 16028
-    /// that records the command it gets and answers with the given text, or closes when it is null.
+    /// that records the command it gets and answers with the given text, sending each part between '|' as
+    /// its own TCP segment, or closes when it is null.
     /// </summary>
     public class RuleTests
     {
@@ -30,8 +31,11 @@ namespace JALRERA.PCPOS.Tests
                         int n = client.Receive(buf);
                         if (n > 0)
                             received = Encoding.UTF8.GetString(buf, 0, n);
-                        if (n > 0 && reply != null)
-                            client.Send(Encoding.UTF8.GetBytes(reply));
+                        foreach (String segment in n > 0 && reply != null ? reply.Split('|') : new String[0])
+                        {
+                            client.Send(Encoding.UTF8.GetBytes(segment));
+                            Thread.Sleep(100);
+                        }
                     }
                 }
             });
@@ -78,6 +82,15 @@ namespace JALRERA.PCPOS.Tests
             Assert.False(response.Success);
             Assert.Equal(55, response.ErrorCode);
             Assert.Equal(7, response.WarningCode);
+        }
+
+        [Fact]
+        public void AReplyInSeveralSegmentsIsReadWhole()
+        {
+            Response response = Exchange("<cpml><response><status><success>yes</success></status>|" +
+                "<posinfo><terminalid>16028001</terminalid></posinfo></response></cpml>", p => p.GetPosInfo());
+            Assert.True(response.Success);
+            Assert.Equal("16028001", response.PosInformation.TerminalId);
         }
 
         [Fact]
