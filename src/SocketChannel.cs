@@ -36,7 +36,15 @@ namespace JALRERA.PCPOS
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
             if (timeOut > 0)
                 socket.ReceiveTimeout = timeOut;
-            socket.Connect(host, port);
+            try
+            {
+                socket.Connect(host, port);
+            }
+            catch (Exception)
+            {
+                socket.Close();
+                throw;
+            }
             IsOpen = true;
 
             return IsOpen;
