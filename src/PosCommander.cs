@@ -164,7 +164,7 @@ namespace JALRERA.PCPOS
                 }
                 // Only the exact text "yes" counts as success; anything else, including a missing
                 // node, is failure.
-                Boolean success = (GetNodeInfo(ResponseXML, PosCommander.NODE_SUCCESS) == "yes" ? true : false);
+                Boolean success = GetNodeInfo(ResponseXML, PosCommander.NODE_SUCCESS) == "yes";
                 response.Success = success;
                 if (!response.Success)
                 {
@@ -423,12 +423,9 @@ namespace JALRERA.PCPOS
 
         public Response LastPcPosTransaction()
         {
-            Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
-            int key = rnd.Next(1000, 9999);
             // Sent as a bare "R" rather than XML, so whatever comes back still goes through the
             // XML parser.
-            String CommandXML = "R";
-            String commandtoSend = String.Format(CommandXML);
+            String commandtoSend = "R";
 
             Response response = SendCommandAndGetResponse(commandtoSend);
             return response;

@@ -33,11 +33,11 @@ namespace JALRERA.PCPOS
         public void Init(String[] para)
         {
             this.Port = para[0];
-            this.BaudRate = (int.Parse(para[1]));
+            this.BaudRate = int.Parse(para[1]);
             
             // Seconds to milliseconds, e.g. 60 gives 60000.
             this.TimeOut = int.Parse(para[2]) * 1000;
-            this.serialPort.BaudRate = (int)this.BaudRate;
+            this.serialPort.BaudRate = this.BaudRate;
             serialPort.ReadTimeout = this.TimeOut;
             serialPort.WriteTimeout = this.TimeOut;
 
