@@ -31,7 +31,6 @@ namespace JALRERA.PCPOS
         /// </summary>
         private static PosCommander _instance = null;
         private IChannel _channel;
-        private Int32 BaudRate = 38400;
         private static Object objectLock=new Object();
         private static Object commandLock=new Object();
         public static PosCommander Instance

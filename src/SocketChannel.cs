@@ -15,7 +15,6 @@ namespace JALRERA.PCPOS
         private String host;
         private Int32 port = 16028;
         private Boolean isOpen = false;
-        private byte[] buffer;
         private Int32 timeOut;
     
         public SocketChannel() 
