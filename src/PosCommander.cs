@@ -351,7 +351,7 @@ namespace JALRERA.PCPOS
             // Seeded from the clock in 1000-tick (0.1 ms) steps; the number only goes out as
             // respid and is never checked against the reply.
             Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
-            int key = rnd.Next(100000, 999999);
+            int respId = rnd.Next(100000, 999999);
             String CommandXML = "<cpml><data>{0}</data><command><purchase><amount>{1}</amount><carid>{2}</carid><carholdername>{3}</carholdername><billsubject>{4}</billsubject><print>{5}</print></purchase><response><respid>{6}</respid><status/><posinfo/><transdetails/></response></command></cpml>";
             // Caller text is XML-escaped so it cannot break the command markup; print is sent as
             // yes or no.
@@ -361,7 +361,7 @@ namespace JALRERA.PCPOS
                 SecurityElement.Escape(carOwner),
                 SecurityElement.Escape(subject),
                 print?"yes":"no",
-                key
+                respId
                 );
 
             Response response = SendCommandAndGetResponse(commandtoSend);
@@ -374,13 +374,13 @@ namespace JALRERA.PCPOS
         {
 
             Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
-            int key = rnd.Next(100000, 999999);
+            int respId = rnd.Next(100000, 999999);
             String CommandXML = "<cpml><data>{0}</data><command><billpayment><billid>{1}</billid><paymentid>{2}</paymentid><print>{3}</print></billpayment><response><respid>{4}</respid><status/><transdetails/><posinfo/></response></command></cpml>";
             String commandtoSend = String.Format(CommandXML, SecurityElement.Escape(additionalData),
                 SecurityElement.Escape(billId),
                 SecurityElement.Escape(paymentId),
                 print?"yes":"no",
-                key.ToString()
+                respId.ToString()
                 );
 
             Response response = SendCommandAndGetResponse(commandtoSend);
@@ -392,11 +392,11 @@ namespace JALRERA.PCPOS
         public Response BalanceInquiry(String additionalData, Boolean print)
         {
             Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
-            int key = rnd.Next(100000, 999999);
+            int respId = rnd.Next(100000, 999999);
             String CommandXML = "<cpml><data>{0}</data><command><balance><print>{1}</print></balance><response><respid>{2}</respid><status/><transdetails/><posinfo/></response></command></cpml>";
             String commandtoSend = String.Format(CommandXML, SecurityElement.Escape(additionalData),
                 print?"yes":"no",
-                key.ToString()
+                respId.ToString()
                 );
 
             Response response = SendCommandAndGetResponse(commandtoSend);
@@ -409,10 +409,10 @@ namespace JALRERA.PCPOS
         {
             Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
             // This command uses a four-digit respid where purchases use six digits.
-            int key = rnd.Next(1000, 9999);
+            int respId = rnd.Next(1000, 9999);
             String CommandXML = "<cpml><command><lasttrans/><response><respid>{0}</respid><status/><transdetails/><posinfo/></response></command></cpml>";
             String commandtoSend = String.Format(CommandXML,
-                    key
+                    respId
             );
 
             Response response = SendCommandAndGetResponse(commandtoSend);
@@ -444,13 +444,13 @@ namespace JALRERA.PCPOS
         public Response PrintBarcode(String barcode, Language lang)
         {
             Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
-            int key = rnd.Next(100000, 999999);
+            int respId = rnd.Next(100000, 999999);
             // lang goes out as the enum name, en or fa; a value outside the enum goes out as its
             // number.
             String CommandXML = "<cpml><command><print><lang>{0}</lang><barcode>yes</barcode><text>{1}</text></print><response><respid>{2}</respid><status /></response></command></cpml>";
             String commandtoSend = String.Format(CommandXML, lang.ToString(),
                 SecurityElement.Escape(barcode),
-                key);
+                respId);
             Response response = SendCommandAndGetResponse(commandtoSend);
 
             return response;
@@ -460,11 +460,11 @@ namespace JALRERA.PCPOS
          public Response PrintText(String text, Language lang)
         {
             Random rnd = new Random((int)(DateTime.Now.Ticks / 1000));
-            int key = rnd.Next(100000, 999999);
+            int respId = rnd.Next(100000, 999999);
             String CommandXML = "<cpml><command><print><lang>{0}</lang><barcode>no</barcode><text>{1}</text></print><response><respid>{2}</respid><status /></response></command></cpml>";
             String commandtoSend = String.Format(CommandXML, lang.ToString(),
                 SecurityElement.Escape(text), 
-                key);
+                respId);
             Response response = SendCommandAndGetResponse(commandtoSend);
 
             return response;
